@@ -101,8 +101,8 @@ public class AttrNumber {
 				}
 			}
 
-			// Negated comparisons also clamp NaN: NaN fails both tests, lands on roofLimit first,
-			// then fails the floor test and ends at floorLimit.
+			// Negated comparisons also clamp NaN: NaN fails the roof test and lands on roofLimit,
+			// which then passes the floor test, so it ends at roofLimit.
 			if(!(currentValue <= roofLimit))currentValue = roofLimit;
 			if(!(currentValue >= floorLimit))currentValue = floorLimit;
 		}
