@@ -28,7 +28,7 @@ public static class Program {
 			new AttrNumber { type = AttrNumberType.HEALTH, baseValue = 100, floorLimit = 0, roofLimit = 100 },
 			new AttrNumber { type = AttrNumberType.MOVESPEED, baseValue = 2, floorLimit = 0, roofLimit = 10 },
 		};
-		attr.booleans = new List<AttrBoolean>();
+		attr.booleans = new List<AttrBoolean> { new AttrBoolean { type = AttrBoolType.STUN, baseValue = false } };
 		player.GetComponent<StatusEffectsManager>().statusEffects = new List<StatusEffect>();
 
 		UnitHP hp = new GameObject("HP").AddComponent<UnitHP>();
@@ -42,6 +42,11 @@ public static class Program {
 		Number(player.se, "Haste x2", EffectNumberType.MULTIPLY, 2, AttrNumberType.MOVESPEED, ApplyMode.ENTRY);
 		player.se2 = Status(effects, "Poison", 2, 3);
 		Number(player.se2, "Poison -10", EffectNumberType.SUM, -10, AttrNumberType.HEALTH, ApplyMode.TICK, true);
+		EffectBoolean stun = new GameObject("Poison stun", player.se2.gameObject).AddComponent<EffectBoolean>();
+		stun.targetAttr = AttrBoolType.STUN;
+		stun.value = true;
+		stun.mode = ApplyMode.ENTRY;
+		player.se2.effects.Add(stun);
 		return (player, hp);
 	}
 

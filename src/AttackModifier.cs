@@ -27,6 +27,12 @@ public class AttrBoolean {
 		}
 
 		public void Recalculate (List<EffectBoolean> effects) {
+			currentValue = baseValue;
+
+			foreach(EffectBoolean effect in effects)
+			{
+				currentValue = effect.value;
+			}
 		}
 }
 
@@ -370,6 +376,10 @@ public class StatusEffect : Effect {
 			return list;
 		}
 
+		public List<EffectBoolean> GetEffectsBoolean () {
+			return effects.FindAll(eff => eff as EffectBoolean).ConvertAll(eff => eff as EffectBoolean);
+		}
+
 		/// <summary>
 		/// The tick counter advances here, so only TICK calls consume the totalTicks budget.
 		/// Non-permanent number effects are left to ReapplyEffectsNumber.
@@ -506,6 +516,7 @@ public class StatusEffectsManager : MonoBehaviour {
 				// effects, and attributes with no matching effects fall back to their base.
 				ReapplyEffectsNumber(ApplyMode.TICK);
 				ReapplyEffectsNumber(ApplyMode.LEAVE);
+				ReapplyEffectsBoolean();
 			}
 		}
 
@@ -520,6 +531,7 @@ public class StatusEffectsManager : MonoBehaviour {
 		private void AddStatusEffect (StatusEffect newSE) {
 			statusEffects.Add(newSE);
 			ReapplyEffectsNumber(ApplyMode.ENTRY);
+			ReapplyEffectsBoolean();
 			
 			newSE.SetManager(this);
 			newSE.OnEntry();
@@ -560,6 +572,23 @@ public class StatusEffectsManager : MonoBehaviour {
 			}
 		}
 
+		/// <summary>
+		/// Flag effects hold, whatever their mode, while their status effect is in the list.
+		/// </summary>
+		public void ReapplyEffectsBoolean () {
+			foreach(AttrBoolType type in System.Enum.GetValues(typeof(AttrBoolType)))
+			{
+				List<EffectBoolean> efects = new List<EffectBoolean>();
+				
+				foreach(StatusEffect se in statusEffects)
+				{
+					efects.AddRange(se.GetEffectsBoolean().FindAll(eB => eB.targetAttr == type));
+				}
+				
+				unitAttr.RecalculateAttrBoolean(type, efects);
+			}
+		}
+
 		private StatusEffect HasStatusEffectByID (int id) {
 			foreach(StatusEffect se in statusEffects)
 			{
@@ -579,6 +608,7 @@ public class Unit : MonoBehaviour {
 
 [System.Serializable]
 [RequireComponent(typeof(StatusEffectsManager))]
+[RequireComponent(typeof(Unit))]
 public class UnitAttributes : MonoBehaviour {
 		public List<AttrNumber> numbers;
 		public List<AttrBoolean> booleans;
@@ -595,10 +625,18 @@ public class UnitAttributes : MonoBehaviour {
 		/// fields, so Player reads valid values from the first frame.
 		/// </summary>
 		public void Start () {
+			unit = GetComponent<Unit>();
+			
 			foreach(AttrNumber num in numbers)
 			{
 				num.Reset();
 				UpdatePrimitive(num);
+			}
+			
+			foreach(AttrBoolean boolean in booleans)
+			{
+				boolean.Reset();
+				UpdatePrimitive(boolean);
 			}
 		}
 
@@ -621,6 +659,14 @@ public class UnitAttributes : MonoBehaviour {
 			if(attr == null) return;
 			if(effectsNumber.Count > 0) attr.Recalculate(effectsNumber);
 			else attr.Reset();
+			
+			UpdatePrimitive(attr);
+		}
+
+		public void RecalculateAttrBoolean (AttrBoolType type, List<EffectBoolean> effectsBoolean) {
+			AttrBoolean attr = booleans.Find(boolean => boolean.type == type);
+			if(attr == null) return;
+			attr.Recalculate(effectsBoolean);
 			
 			UpdatePrimitive(attr);
 		}

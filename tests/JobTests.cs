@@ -93,8 +93,8 @@ public class JobTests {
 	public void EffectsAreNumberedInChildOrder () {
 		Play(1, "t");
 		Play(1, "y");
-		Effect[] inOrder = { player.se, player.se.effects[0], player.se.effects[1], player.se2, player.se2.effects[0] };
-		Assert.Equal(new[] { 1, 2, 3, 4, 5 }, inOrder.Select(effect => effect.getID()));
+		Effect[] inOrder = { player.se, player.se.effects[0], player.se.effects[1], player.se2, player.se2.effects[0], player.se2.effects[1] };
+		Assert.Equal(new[] { 1, 2, 3, 4, 5, 6 }, inOrder.Select(effect => effect.getID()));
 		Assert.Equal(2, manager.statusEffects.Count);
 	}
 
@@ -150,5 +150,32 @@ public class JobTests {
 		Play(10);
 		Assert.Equal(0, attr.health);
 		Assert.Equal(0, attr.numbers[0].baseValue);
+	}
+
+	[Fact]
+	public void PoisonStunsUntilItLeaves () {
+		Play(1, "y");
+		Assert.True(attr.stun);
+		Play(1, "d");
+		Play(1);
+		Play(1, "t");
+		Assert.Equal(0, player.transform.position.x);
+		Assert.Single(manager.statusEffects);
+		Play(19);
+		Assert.False(attr.stun);
+		Play(1, "d");
+		Assert.Equal(0.2, player.transform.position.x, 3);
+	}
+
+	[Fact]
+	public void FalseEffectClearsATrueFlagWhileItHolds () {
+		attr.booleans[0].baseValue = true;
+		((EffectBoolean)player.se2.effects[1]).value = false;
+		Play(1);
+		Assert.True(attr.stun);
+		player.Tests2();
+		Assert.False(attr.stun);
+		Play(22);
+		Assert.True(attr.stun);
 	}
 }
