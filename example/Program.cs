@@ -38,6 +38,7 @@ public static class Program {
 		GameObject effects = new GameObject("Effects");
 		effects.AddComponent<SendIDToChildrenEffects>();
 		player.se = Status(effects, "Haste", 3, 0);
+		player.se.stackable = true;
 		Number(player.se, "Haste +1", EffectNumberType.SUM, 1, AttrNumberType.MOVESPEED, ApplyMode.ENTRY);
 		Number(player.se, "Haste x2", EffectNumberType.MULTIPLY, 2, AttrNumberType.MOVESPEED, ApplyMode.ENTRY);
 		player.se2 = Status(effects, "Poison", 2, 3);

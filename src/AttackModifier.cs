@@ -274,6 +274,7 @@ public class StatusEffect : Effect {
 		public bool independent;
 		
 		private StatusEffectsManager manager;
+		private int stacks = 1;
 
 		/// <summary>
 		/// Spreads ticks over the duration with the first at entry and the last at the end, so 3
@@ -331,9 +332,20 @@ public class StatusEffect : Effect {
 		}
 
 		public void Stack () {
+			stacks++;
+			RefreshDuration();
+			manager.ReapplyEffectsNumber(ApplyMode.ENTRY);
 		}
 
+		/// <summary>
+		/// The last stack expires the effect.
+		/// </summary>
 		public void Pop () {
+			if(stacks > 1)
+			{
+				stacks--;
+				manager.ReapplyEffectsNumber(ApplyMode.ENTRY);
+			}else Expire();
 		}
 
 		public void Tick () {
@@ -368,7 +380,8 @@ public class StatusEffect : Effect {
 			{
 				EffectNumber eN = eff as EffectNumber;
 				
-				if(eN){
+				// Once per stack, so stacks add up through the sums-then-multipliers rule.
+				for(int i = 0; eN && i < stacks; i++){
 					list.Add(eff as EffectNumber);
 				}
 			}
@@ -430,7 +443,11 @@ public class StatusEffect : Effect {
 			}
 		}
 
+		/// <summary>
+		/// Having left, the effect starts from one stack when it is received again.
+		/// </summary>
 		private void RemoveFromManager () {
+			stacks = 1;
 			StartCoroutine(manager.RemoveStatusEffect(this));
 		}
 }

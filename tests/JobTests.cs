@@ -71,6 +71,7 @@ public class JobTests {
 
 	[Fact]
 	public void ReceivingAgainRestartsTheDuration () {
+		player.se.stackable = false;
 		Play(1, "t");
 		Play(10);
 		Play(1, "t");
@@ -82,6 +83,7 @@ public class JobTests {
 
 	[Fact]
 	public void IndependentEffectIsAddedAgain () {
+		player.se.stackable = false;
 		player.se.independent = true;
 		Play(1, "t");
 		Play(1);
@@ -177,5 +179,31 @@ public class JobTests {
 		Assert.False(attr.stun);
 		Play(22);
 		Assert.True(attr.stun);
+	}
+
+	[Fact]
+	public void StacksAddUpAndRestartTheDuration () {
+		Play(1, "t");
+		Play(10);
+		Play(1, "t");
+		Assert.Equal(10, attr.moveSpeed);
+		Play(25);
+		Assert.Equal(10, attr.moveSpeed);
+		Play(10);
+		Assert.Empty(manager.statusEffects);
+		Play(1, "t");
+		Assert.Equal(6, attr.moveSpeed);
+	}
+
+	[Fact]
+	public void PopTakesOffOneStackAndTheLastRemoves () {
+		Play(1, "t");
+		Play(1);
+		Play(1, "t");
+		player.se.Pop();
+		Assert.Equal(6, attr.moveSpeed);
+		player.se.Pop();
+		Assert.Empty(manager.statusEffects);
+		Assert.Equal(2, attr.moveSpeed);
 	}
 }
