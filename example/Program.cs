@@ -59,7 +59,7 @@ public static class Program {
 		return se;
 	}
 
-	public static EffectNumber Number (StatusEffect se, string name, EffectNumberType type, double value, AttrNumberType targetAttr, ApplyMode mode, bool permanent = false) {
+	public static void Number (StatusEffect se, string name, EffectNumberType type, double value, AttrNumberType targetAttr, ApplyMode mode, bool permanent = false) {
 		EffectNumber effect = new GameObject(name, se.gameObject).AddComponent<EffectNumber>();
 		effect.type = type;
 		effect.value = value;
@@ -67,6 +67,5 @@ public static class Program {
 		effect.mode = mode;
 		effect.permanent = permanent;
 		se.effects.Add(effect);
-		return effect;
 	}
 }
