@@ -519,9 +519,8 @@ public class StatusEffectsManager : MonoBehaviour {
 				@lock = true;
 				for(int i = 0; i < statusEffects.Count; i++)
 				{
-					// Only the first entry with the matching ID is removed, even when independent
-					// copies share that ID.
-					if(statusEffects[i].getID() == deadSE.getID())
+					// Only this copy is removed, even when independent copies share its ID.
+					if(statusEffects[i] == deadSE)
 					{
 						Destroy(statusEffects[i]);
 						statusEffects.RemoveAt(i);
@@ -530,7 +529,8 @@ public class StatusEffectsManager : MonoBehaviour {
 				}
 				@lock = false;
 				// With the effect gone, TICK and LEAVE values are rebuilt from the remaining
-				// effects, and attributes with no matching effects fall back to their base.
+				// effects over their ENTRY ones, and attributes with no matching effects fall back
+				// to their base.
 				ReapplyEffectsNumber(ApplyMode.TICK);
 				ReapplyEffectsNumber(ApplyMode.LEAVE);
 				ReapplyEffectsBoolean();
@@ -555,8 +555,9 @@ public class StatusEffectsManager : MonoBehaviour {
 		}
 
 		/// <summary>
-		/// Each recalculation considers only non-permanent effects of the given mode. Every
-		/// attribute type is visited, including those with no match, which resets them to base.
+		/// Each recalculation considers only non-permanent effects of the given mode and the ENTRY
+		/// ones, which hold while their status effect is listed. Every attribute type is visited,
+		/// including those with no match, which resets them to base.
 		/// </summary>
 		public void ReapplyEffectsNumber (ApplyMode mode) {
 			List<EffectNumber> everyEffect = new List<EffectNumber>();
@@ -578,7 +579,7 @@ public class StatusEffectsManager : MonoBehaviour {
 			{
 				foreach(EffectNumber eN in everyEffect)
 				{
-					if((int)eN.targetAttr == i && !eN.permanent && eN.mode == mode)
+					if((int)eN.targetAttr == i && !eN.permanent && (eN.mode == mode || eN.mode == ApplyMode.ENTRY))
 					{
 						efects.Add(eN);
 					}

@@ -92,6 +92,28 @@ public class JobTests {
 	}
 
 	[Fact]
+	public void ExpiringCopyLeavesTheEarlierOneRunning () {
+		player.se.stackable = false;
+		player.se.independent = true;
+		StatusEffect copy = Program.Status(new GameObject("Other"), "Haste copy", 1, 0);
+		Play(1, "t");
+		copy.setID(player.se.getID());
+		manager.OnStatusEffectReceive(copy);
+		Play(12);
+		Assert.Same(player.se, Assert.Single(manager.statusEffects));
+	}
+
+	[Fact]
+	public void EntryEffectsHoldThroughAnotherEffectsTicksAndLeave () {
+		Play(1, "t");
+		Play(1, "y");
+		Assert.Equal(6, attr.moveSpeed);
+		Play(22);
+		Assert.Single(manager.statusEffects);
+		Assert.Equal(6, attr.moveSpeed);
+	}
+
+	[Fact]
 	public void EffectsAreNumberedInChildOrder () {
 		Play(1, "t");
 		Play(1, "y");
