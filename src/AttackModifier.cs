@@ -485,19 +485,19 @@ public class StatusEffectsManager : MonoBehaviour {
 		/// effect. Stackable takes precedence over independent.
 		/// </summary>
 		public void OnStatusEffectReceive (StatusEffect newSE) {
-			StatusEffect hsbid = HasStatusEffectByID(newSE.getID());
+			StatusEffect existingSE = HasStatusEffectByID(newSE.getID());
 			
-			if(hsbid)
+			if(existingSE)
 			{
-				if(hsbid.stackable)
+				if(existingSE.stackable)
 				{
-					hsbid.Stack();
-				}else if(hsbid.independent)
+					existingSE.Stack();
+				}else if(existingSE.independent)
 				{
 					AddStatusEffect(newSE);
 				}else
 				{
-					hsbid.RefreshDuration();
+					existingSE.RefreshDuration();
 				}
 			}else
 			{
