@@ -382,7 +382,7 @@ public class StatusEffect : Effect {
 				
 				// Once per stack, so stacks add up through the sums-then-multipliers rule.
 				for(int i = 0; eN && i < stacks; i++){
-					list.Add(eff as EffectNumber);
+					list.Add(eN);
 				}
 			}
 			
@@ -564,9 +564,7 @@ public class StatusEffectsManager : MonoBehaviour {
 			
 			foreach(StatusEffect se in statusEffects)
 			{
-				List<EffectNumber> listOfEffects = se.GetEffectsNumber();
-				
-				foreach(EffectNumber eN in listOfEffects)
+				foreach(EffectNumber eN in se.GetEffectsNumber())
 				{
 					everyEffect.Add(eN);
 				}
