@@ -1,4 +1,4 @@
-// The start: does the host's part. Builds the scene as the inspector would, then plays one frame
+// The example does the host's part: it builds the scene as the inspector would, then plays one frame
 // of 0.1 s for each line of standard input, whose words are the keys down in that frame.
 using System;
 using System.Collections.Generic;
